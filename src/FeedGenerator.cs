@@ -335,7 +335,8 @@ namespace LORRATRO
 											{
 												"owningbusinessunit",
 												"owningteam",
-												"owninguser"
+												"owninguser",
+												"ownerid"
 											});
 
 			//
@@ -576,14 +577,14 @@ namespace LORRATRO
 						   pkNode);
 
 			xmlWriter.WriteElementString("title", pfNode != null ? pfNode.InnerXml : "No title");
-			xmlWriter.WriteElementString("link", link);
+			xmlWriter.WriteElementString("link", HttpUtility.HtmlDecode(link));
 
 			WriteItemData(md, item, pfNode, pkNode, cellNames, link);
 			WritePubDate(item);
 
 			xmlWriter.WriteStartElement("guid");
 			xmlWriter.WriteAttributeString("isPermaLink", "false");
-			xmlWriter.WriteString(link);
+			xmlWriter.WriteString(HttpUtility.HtmlDecode(link));
 			xmlWriter.WriteEndElement();
 
 			WriteCrmAttributes(md, item, cellNames);
