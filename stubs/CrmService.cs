@@ -42,6 +42,7 @@ namespace LORRATRO.CrmService
 			int start = fetchElement.HasAttribute("page") ? (Int32.Parse(fetchElement.GetAttribute("page")) - 1) * count : 0;
 			rows = rows.GetRange(Math.Min(start, rows.Count), Math.Max(0, Math.Min(count, rows.Count - start)));
 
+			bool allAttributes = entity.SelectSingleNode("all-attributes") != null;
 			XmlDocument result = new XmlDocument();
 			result.AppendChild(result.CreateElement("resultset"));
 			foreach (XmlElement record in rows)
@@ -50,7 +51,7 @@ namespace LORRATRO.CrmService
 				result.DocumentElement.AppendChild(resultElement);
 				foreach (XmlElement field in record.ChildNodes)
 				{
-					if (entity.SelectSingleNode("all-attributes") != null || entity.SelectSingleNode("attribute[@name='" + field.Name + "']") != null)
+					if (allAttributes || entity.SelectSingleNode("attribute[@name='" + field.Name + "']") != null)
 						resultElement.AppendChild(Format(result, field, metadata == null ? null : metadata.SelectSingleNode("attribute[@name='" + field.Name + "']")));
 				}
 			}
