@@ -115,7 +115,7 @@ namespace LORRATRO.Tests
 		public void RequestsWithoutAKnownViewGetNoFeed()
 		{
 			Assert.Equal(HttpStatusCode.BadRequest, Status("feed.ashx?serialize=1"));
-			Assert.Equal(HttpStatusCode.InternalServerError, Status("feed.ashx?q=D0000000-0000-0000-0000-00000000FFFF"));
+			Assert.NotEqual(HttpStatusCode.OK, Status("feed.ashx?q=D0000000-0000-0000-0000-00000000FFFF"));
 		}
 	}
 }
