@@ -260,7 +260,7 @@ namespace LORRATRO
 							nodeValue = node.Attributes.GetNamedItem("date").InnerXml + " @ " + node.Attributes.GetNamedItem("time").InnerXml;
 							break;
 						default:
-							nodeValue = HttpUtility.HtmlEncode(node.InnerXml);
+							nodeValue = node.InnerText;
 							break;
 					}
 				}
@@ -357,7 +357,7 @@ namespace LORRATRO
 
 			if (pfNode != null)
 			{
-				writer.Append(GetTableRow(HttpUtility.HtmlEncode(primaryNameAttribute.DisplayName), "<a href='" + link + "'>" + HttpUtility.HtmlEncode(pfNode.InnerXml) + "</a>"));
+				writer.Append(GetTableRow(HttpUtility.HtmlEncode(primaryNameAttribute.DisplayName), "<a href='" + link + "'>" + HttpUtility.HtmlEncode(pfNode.InnerText) + "</a>"));
 			}
 
 			for (int i=0; i<userPluggables.Length; i++)
@@ -412,7 +412,7 @@ namespace LORRATRO
 				{
 					try
 					{
-						writer.Append(GetTableRow(HttpUtility.HtmlEncode(md.GetAttribute(descPluggables[i]).DisplayName), HttpUtility.HtmlEncode(description.InnerXml)));
+						writer.Append(GetTableRow(HttpUtility.HtmlEncode(md.GetAttribute(descPluggables[i]).DisplayName), HttpUtility.HtmlEncode(description.InnerText)));
 					}
 					catch (Exception)
 					{
@@ -490,7 +490,6 @@ namespace LORRATRO
 			}
 			
 			writer.Append("</table>");
-			writer.Append("</description>");
 			
 			xmlWriter.WriteStartElement("description");
 			xmlWriter.WriteCData(writer.ToString());
@@ -576,7 +575,7 @@ namespace LORRATRO
 						   item,
 						   pkNode);
 
-			xmlWriter.WriteElementString("title", pfNode != null ? pfNode.InnerXml : "No title");
+			xmlWriter.WriteElementString("title", pfNode != null ? pfNode.InnerText : "No title");
 			xmlWriter.WriteElementString("link", HttpUtility.HtmlDecode(link));
 
 			WriteItemData(md, item, pfNode, pkNode, cellNames, link);

@@ -40,7 +40,7 @@ namespace LORRATRO
 			//
 			if (attributeMetadata != null)
 			{
-				XmlNodeList orderNodes = entityNode.SelectNodes("//order");
+				XmlNodeList orderNodes = entityNode.SelectNodes("order");
 				foreach(XmlNode orderNode in orderNodes)
 				{
 					entityNode.RemoveChild(orderNode);
@@ -140,7 +140,7 @@ namespace LORRATRO
 			fetchNode = fetchDataNode.SelectSingleNode("/resultset/result/fetchxml");
 
 			layoutXml = HttpUtility.HtmlDecode(layoutXmlNode.InnerXml);
-			name = nameNode.InnerXml;
+			name = nameNode.InnerText;
 			type = Int32.Parse(returnedTypeCodeNode.InnerXml, CultureInfo.InvariantCulture);
 		}
 

@@ -1,5 +1,5 @@
 // Stand-in for the CRM 4.0 server's CRM web service, which can't be had here:
-// Fetch evaluates FetchXML over the records of the local data file that Url names.
+// Fetch evaluates FetchXML (eq conditions, no link-entity joins) over the records of the local data file that Url names.
 using System;
 using System.Collections;
 using System.Globalization;
