@@ -228,7 +228,6 @@ namespace LORRATRO
 
 				string nodeName = node.Name;
 				CrmMetadataAttribute attributeMetadata = md.GetAttribute(nodeName);
-				AttributeType attrType = attributeMetadata.Type;
 
 				string nodeValue = "";
 				try
@@ -340,10 +339,9 @@ namespace LORRATRO
 											});
 
 			//
-			// Attribute metadata for the primary name and primary key fields
+			// Attribute metadata for the primary name field
 			//
 			CrmMetadataAttribute primaryNameAttribute = md.PrimaryDisplayAttribute;
-			CrmMetadataAttribute primaryKeyAttribute = md.PrimaryKeyAttribute;
 
 			//
 			// Determine if we care about the primary name
@@ -597,8 +595,6 @@ namespace LORRATRO
 		{
 			CrmMetadataAttribute primaryNameAttribute = md.PrimaryDisplayAttribute;
 			CrmMetadataAttribute primaryKeyAttribute = md.PrimaryKeyAttribute;
-
-			bool hasPrimaryName = cellNames.Contains(primaryNameAttribute.SchemaName);
 
 			string editorUrl = UrlFinder.LookupUrl(md);
 			string editorUrlExtra = "";

@@ -172,10 +172,6 @@ namespace LORRATRO
 			int returnedTypeCode = 0;
 
 			GetFetchDetails(isSystemQuery, queryId, ref fetchNode, ref layoutXml, ref name, ref returnedTypeCode);
-			
-			XmlDocument xmlNodeLayout = new XmlDocument();
-			xmlNodeLayout.XmlResolver = null;
-			xmlNodeLayout.LoadXml(layoutXml);
 
 			ArrayList feedAttributes = GetFeedAttributes(layoutXml);
 
